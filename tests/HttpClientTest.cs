@@ -47,9 +47,9 @@ namespace BraroNia.Network
 		[Test]
 		public void TestPostRequestStreamTimeout()
 		{
-			// This port is expected not to accept connections, so waiting for the request stream
-			// runs into the timeout.
-			HttpClient client = new HttpClient("http://www.google.com:81");
+			// The stand-in holds this port with a full backlog and never accepts, so waiting for
+			// the request stream runs into the timeout.
+			HttpClient client = new HttpClient("http://localhost:8082");
 			client.Timeout = 1000;
 			AssertTimeout(() => {
 				client.Post("text/plain", "Test content");
