@@ -1,6 +1,6 @@
 // Stand-in for the servers that the tests and the example need; it is not the real dispatcher.
-// It serves the endpoints that HttpClientTest asks for (/helloworld, /verify, /sleep, /infinite)
-// and holds port 8082 without ever accepting a connection.
+// It serves the endpoints that HttpClientTest asks for (/helloworld, /verify, /sleep, /infinite),
+// holds port 8082 without ever accepting a connection, and maps the relay API of RelayStub.
 // It listens on http://localhost:8081 unless --urls says otherwise.
 using System;
 using System.IO;
@@ -22,6 +22,7 @@ public static class DispatcherStub
 			builder.WebHost.UseUrls("http://localhost:8081");
 		WebApplication app = builder.Build();
 
+		RelayStub.Map(app);
 		app.Map("/helloworld", () => "Hello World!");
 		// An empty form still holds the closing boundary, but no field.
 		app.MapPost("/verify", async (HttpRequest request) =>
