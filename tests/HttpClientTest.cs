@@ -104,6 +104,16 @@ namespace BraroNia.Network
 			Assert.AreEqual("Hello World!", client.Get());
 		}
 
+		[Test]
+		public void TestDelete()
+		{
+			HttpClient client = new HttpClient(uri + "/helloworld");
+			Assert.DoesNotThrow(() => client.Delete());
+			client = new HttpClient(uri + "/sleep");
+			client.Timeout = 1000;
+			AssertTimeout(() => client.Delete());
+		}
+
 
 		/// <summary>
 		/// Matches the status code in the message text, because the WebException may arrive as the
