@@ -50,13 +50,14 @@ static class RelayStub
 		{
 			IFormCollection form = await request.ReadFormAsync();
 			string contentId = form["contentId"];
+			Guid sender = Caller(request);
 			lock (gate)
 			{
 				texts[(channel, md5, contentId)] = form["content"];
 				foreach (Guid device in DeviceList(devices))
 				{
 					statuses[(channel, md5, contentId, device)] = Uploaded;
-					queues.Add((channel, new Element(Caller(request), device, md5, contentId, Guid.NewGuid().ToString(), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), 0)));
+					queues.Add((channel, new Element(sender, device, md5, contentId, Guid.NewGuid().ToString(), DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), 0)));
 				}
 			}
 			return Results.Ok();
