@@ -161,7 +161,7 @@ namespace BraroNia.Network
             catch (Exception ue)
             {
                 Console.WriteLine(ue.Message);
-                return null;
+                throw;
             }
         }
 
