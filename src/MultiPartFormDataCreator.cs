@@ -27,17 +27,17 @@ namespace BraroNia.Network
 		public static byte[] CreateFormData(Dictionary<string, string> postParameters, string boundary)
 		{
 			System.IO.Stream formDataStream = new System.IO.MemoryStream ();
-			bool needsCLRF = false;
+			bool needsCRLF = false;
 
 			// Each part is "--boundary", one header line, a blank line, then the value. CRLF is
 			// written before every part except the first, so the last value is followed directly
 			// by the footer.
 			foreach (var param in postParameters) {
 				// Add CRLF here, indead of at the end of the loop
-				if (needsCLRF)
+				if (needsCRLF)
 					formDataStream.Write (encoding.GetBytes ("\r\n"), 0, encoding.GetByteCount ("\r\n"));
 
-				needsCLRF = true;
+				needsCRLF = true;
 
 				string postData = string.Format ("--{0}\r\nContent-Disposition: form-data; name=\"{1}\"\r\n\r\n{2}", boundary, param.Key, param.Value );
 				formDataStream.Write (encoding.GetBytes (postData), 0, encoding.GetByteCount (postData));
