@@ -101,7 +101,7 @@ namespace BraroNia.Network
 			// The server returns one entry per device. If this device's entry is missing, the
 			// content is unknown to it.
 			if (!allStatus.ContainsKey (DeviceId))
-				throw new ApplicationException (string.Format ("ReceiveStatus called for nonexistent content."));
+				throw new ApplicationException ("ReceiveStatus called for nonexistent content.");
 			return allStatus [DeviceId];
 		}
 
